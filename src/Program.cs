@@ -116,62 +116,36 @@ namespace GARMEREL.Update
         {
             Application.ThreadException += new ThreadExceptionEventHandler(Application_ThreadException);
 
-     
-            bool parameterReady = ParseArguments(args);
-            IsInstall = !string.IsNullOrEmpty(GARMEREL.Update.InstallArgs.InstallArgsResolver.Default.GetHost());
+            UpdateEnv.ParseArguments(args);
+            UpdateEnv.IsInstall = !string.IsNullOrEmpty(UpdateEnv.GetHost());
 
-            if (!string.IsNullOrEmpty(GARMEREL.Update.InstallArgs.InstallArgsResolver.Default.GetHost()) && GARMEREL.Update.InstallArgs.InstallArgsResolver.Default.GetHost().StartsWith("https"))
+            UpdateServerHandler.UpdateServicePointManager();
+
+            UpdateLogger.InitializeLog();
+            UpdateLogger.WriteInitializationLog();
+
+            // Caso nao tenha passagem de parametro corrreta, não faz nada
+            if (!UpdateEnv.IsInstall && !UpdateEnv.IsValid)
             {
-                ServicePointManager.ServerCertificateValidationCallback += new RemoteCertificateValidationCallback(ValidateRemoteCertificate);
-                ServicePointManager.SecurityProtocol = System.Net.SecurityProtocolType.Ssl3 | System.Net.SecurityProtocolType.Tls | System.Net.SecurityProtocolType.Tls11 | System.Net.SecurityProtocolType.Tls12;
+                UpdateLogger.TerminateLog();
+                return;
             }
 
-            
-            if (LogEnabled)
-                InitializeLog();
+            // O Update Manager só é consultado na instalação, quando o host é conhecido
+            if (UpdateEnv.IsInstall)
+                UpdateEnv.IsUpdateManager = GARMEREL.Update.Services.UpdateServerHandlerCore.IsActive();
 
-            if (IsInstall)
-            {
-                WriteTrace("INICIANDO INSTALAÇÃO DO SISTEMA.");
-            }
-            else
-            {
-
-
-                WriteTrace("INICIANDO ATUALIZAÇÃO DO SISTEMA.");
-
-                // Caso nao tenha passagem de parametro corrreta, não faz nada
-                if (!parameterReady)
-                {
-                    WriteTrace("OS PARAMETROS PASSADOS DO ATUALIZADOR NÃO SÃO VÁLIDOS!");
-                }
-
-
-                WriteTrace("DOWNLOADPATH   : " + DownloadPath);
-                WriteTrace("APPLICATIONID  : " + ApplicationId);
-                WriteTrace("APPLICATIONPATH: " + ApplicationPath);
-
-                if (!parameterReady)
-                    return;
-
-            }
-
-
-
-
-
-            // Verifica se a aplicação pode interagir com o usuário
-            if (Environment.UserInteractive)
+            // Verifica se a aplicação pode interagir com o usuário (no Mono UserInteractive é sempre false: um DISPLAY definido também conta)
+            if (Environment.UserInteractive || !string.IsNullOrEmpty(Environment.GetEnvironmentVariable("DISPLAY")))
             {
                 Application.EnableVisualStyles();
                 Application.SetCompatibleTextRenderingDefault(false);
 
                 // Cria e abre a instância da tela de atualização
-                FormInstance = new FormUpdater();
-                Application.Run(FormInstance);
+                Application.Run(UpdateEnv.Run());
             }
             else
-                try { PerformUpdate(); }
+                try { UpdateService.PerformUpdate(); }
                 finally { Terminate(); }
         }
 
@@ -202,23 +176,15 @@ namespace GARMEREL.Update
         {
 
    
-            WriteTrace("TÉRMINO DA ATUALIZAÇÃO DO SISTEMA. DURAÇÃO: " + (DateTime.Now - StartTime).ToString());
-            CreateShortcut();
+            UpdateLogger.WriteTrace("TÉRMINO DA ATUALIZAÇÃO DO SISTEMA. DURAÇÃO: " + (DateTime.Now - UpdateEnv.StartTime).ToString());
+            Win32.CreateShortcut();
 
             // Fecha o log se necessário
-            if (LogWriter != null)
-            {
-                LogWriter.Flush();
-                LogWriter.Dispose();
-                LogWriter = null;
-            }
-            if (LogStream != null)
-            {
-                LogStream.Dispose();
-                LogStream = null;
-            }
+            UpdateLogger.TerminateLog();
 
-            Application.Exit();
+            // Sem a tela não há o que fechar (e no Mono, sem um X-Server, Application.Exit falha)
+            if (UpdateEnv.IsInteractive())
+                Application.Exit();
         }
         #endregion
 

@@ -33,6 +33,9 @@ namespace GARMEREL.Update
         {
             _isLogging = false;
             _logEvent.Set();
+
+            // Aguarda a gravação das linhas pendentes antes de o processo terminar
+            _loggingTask?.Wait();
         }
 
         public static void WriteTrace(string message)
@@ -48,13 +51,14 @@ namespace GARMEREL.Update
         static bool _isLogging = false;
         static readonly ConcurrentQueue<string> _logQueue = new ConcurrentQueue<string>();
         static readonly AutoResetEvent _logEvent = new AutoResetEvent(false);
+        static Task _loggingTask = null;
 
         static void StartAsyncLogging()
         {
             if (_isLogging) return;
             _isLogging = true;
 
-            Task.Run(async () =>
+            _loggingTask = Task.Run(async () =>
             {
                 while (_isLogging)
                 {

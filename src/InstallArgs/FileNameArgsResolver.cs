@@ -31,7 +31,7 @@ namespace GARMEREL.Update.InstallArgs
 
             if (string.IsNullOrWhiteSpace(_hostValue))
             {
-                Log.WriteLine($"Não foi possivel identificar o host pelo nome do arquivo {_fileName}");
+                UpdateLogger.WriteTrace($"Não foi possivel identificar o host pelo nome do arquivo {_fileName}");
             }
 
             return _hostValue;
@@ -43,7 +43,7 @@ namespace GARMEREL.Update.InstallArgs
 
             if (string.IsNullOrWhiteSpace(_aliasValue))
             {
-                Log.WriteLine($"Não foi possivel identificar o alias pelo nome do arquivo {_fileName}");
+                UpdateLogger.WriteTrace($"Não foi possivel identificar o alias pelo nome do arquivo {_fileName}");
             }
 
             return _aliasValue;
@@ -113,7 +113,7 @@ namespace GARMEREL.Update.InstallArgs
                         }
                         catch
                         {
-                            Log.WriteLine($"{item} foi identificado como o endereço do host, porem a comunicação falhou");
+                            UpdateLogger.WriteTrace($"{item} foi identificado como o endereço do host, porem a comunicação falhou");
                         }
                     }
                 }

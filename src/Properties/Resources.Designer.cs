@@ -158,7 +158,7 @@ namespace GARMEREL.Update.Properties {
         }
         
         /// <summary>
-        ///   Looks up a localized string similar to Baixando arquivo: {0}.
+        ///   Looks up a localized string similar to Baixando arquivo:.
         /// </summary>
         internal static string StrDownloadingFile {
             get {
@@ -258,7 +258,7 @@ namespace GARMEREL.Update.Properties {
         }
         
         /// <summary>
-        ///   Looks up a localized string similar to Instalando o arquivo: {0}.
+        ///   Looks up a localized string similar to Instalando o arquivo:.
         /// </summary>
         internal static string StrInstallingFile {
             get {
@@ -312,7 +312,7 @@ namespace GARMEREL.Update.Properties {
         }
         
         /// <summary>
-        ///   Looks up a localized string similar to Atualizando o arquivo: {0}.
+        ///   Looks up a localized string similar to Atualizando o arquivo:.
         /// </summary>
         internal static string StrUpdatingFile {
             get {

@@ -1,0 +1,29 @@
+// Stand-in for the Windows Script Host shell (COM class IWshRuntimeLibrary.WshShell), which Mono lacks.
+// Compiled into RM.Update.exe when not building on Windows. A shortcut is saved as a small text file
+// holding its target, arguments and working directory.
+using System.IO;
+
+namespace IWshRuntimeLibrary
+{
+    public class WshShell
+    {
+        public object CreateShortcut(string PathLink)
+        {
+            return new WshShortcut { FullName = PathLink };
+        }
+
+        private class WshShortcut : IWshShortcut
+        {
+            public string FullName { get; set; }
+            public string Arguments { get; set; }
+            public string TargetPath { get; set; }
+            public string WorkingDirectory { get; set; }
+
+            public void Save()
+            {
+                Directory.CreateDirectory(Path.GetDirectoryName(FullName));
+                File.WriteAllLines(FullName, new[] { "TargetPath=" + TargetPath, "Arguments=" + Arguments, "WorkingDirectory=" + WorkingDirectory });
+            }
+        }
+    }
+}
