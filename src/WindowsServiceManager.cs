@@ -38,7 +38,7 @@ namespace GARMEREL.Update
                         {
                             String sDir = Path.GetDirectoryName(sPath);
                             String sFile = Path.GetFileName(sPath);
-                            bool isinPath = sDir.StartsWith(appPath, StringComparison.CurrentCultureIgnoreCase);
+                            bool isinPath = (sDir + Path.DirectorySeparatorChar).StartsWith(appPath, StringComparison.CurrentCultureIgnoreCase);
                             if ((isinPath) && (string.Compare(sFile, "RM.Update.exe", ignoreCase: true) != 0))
                             {
                                 ServiceController SC = new ServiceController(serviceName);
