@@ -40,8 +40,6 @@ namespace System.Management
             _objects = objects.ToList();
         }
 
-        public int Count => _objects.Count;
-
         public IEnumerator GetEnumerator() => _objects.GetEnumerator();
     }
 
