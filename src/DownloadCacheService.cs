@@ -12,7 +12,7 @@ namespace GARMEREL.Update
 
             string cacheFileName = null;
 
-            if (downloadCacheExists)
+            if (downloadCacheExists && fileHash != null)
             {
                 var hashString = BitConverter.ToString(Convert.FromBase64String(fileHash)).Replace("-", string.Empty);
                 cacheFileName = Path.Combine(downloadCachePath, $"{localFileName}.{hashString}");

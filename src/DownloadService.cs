@@ -55,8 +55,8 @@ namespace GARMEREL.Update
 
                 while (errorFiles.Count > 0)
                 {
-                    // Ask to retry any file that has errors during download
-                    if (MessageBox.Show(string.Format(GARMEREL.Update.Properties.Resources.StrDownloadError, errorFiles.Count),
+                    // Ask to retry any file that has errors during download (without the window there is no one to ask)
+                    if (!UpdateEnv.IsInteractive() || MessageBox.Show(string.Format(GARMEREL.Update.Properties.Resources.StrDownloadError, errorFiles.Count),
                         GARMEREL.Update.Properties.Resources.StrErrorDialogCaption, MessageBoxButtons.RetryCancel, MessageBoxIcon.Warning) == DialogResult.Cancel)
                     {
                         return false;
@@ -65,7 +65,10 @@ namespace GARMEREL.Update
                     files = errorFiles;
                     errorFiles = new List<UpdateFile>();
 
-                    DownloadFiles(fileList, errorFiles, downloadCachePath, files);
+                    if (!DownloadFiles(fileList, errorFiles, downloadCachePath, files))
+                    {
+                        return false;
+                    }
                 }
 
                 // Saves a file containing a list of all downloaded files.
@@ -240,7 +243,7 @@ namespace GARMEREL.Update
                         continue;
                     }
 
-                    return true;
+                    return null;
                 }
             }
         }

@@ -40,6 +40,13 @@ namespace GARMEREL.Update
                         return false;
                     }
 
+                    // Still running after being killed.
+                    if (retryCount < 0)
+                    {
+                        UpdateLogger.WriteTrace("NÃO FOI POSSÍVEL PARAR OS PROCESSOS DA PASTA: " + applicationPath);
+                        return false;
+                    }
+
                     foreach (var process in runningProcesses)
                     {
                         // User has cancelled.
@@ -126,6 +133,7 @@ namespace GARMEREL.Update
         {
             UpdateLogger.WriteTrace("BUSCANDO PROCESSOS DA PASTA: " + applicationPath);
 
+            string appPath = applicationPath.EndsWith(System.IO.Path.DirectorySeparatorChar.ToString()) ? applicationPath : applicationPath + System.IO.Path.DirectorySeparatorChar;
             List<Process> result = new List<Process>();
 
             ManagementObjectSearcher searcher = new ManagementObjectSearcher("SELECT Name, ProcessId, ExecutablePath, ExecutionState FROM Win32_Process WHERE ExecutionState != 7 AND ExecutablePath IS NOT NULL");
@@ -138,7 +146,7 @@ namespace GARMEREL.Update
                     string processName = Convert.ToString(obj["Name"]);
 
                     // Is it the same directory of passed path?
-                    if (System.IO.Path.GetDirectoryName(processPath).StartsWith(applicationPath, StringComparison.InvariantCultureIgnoreCase) &&
+                    if ((System.IO.Path.GetDirectoryName(processPath) + System.IO.Path.DirectorySeparatorChar).StartsWith(appPath, StringComparison.InvariantCultureIgnoreCase) &&
                         string.Compare(processName, UpdateEnv.UpdateProgramName, true) != 0) // Ignore us (RM.Update.exe)
                     {
                         var processId = Convert.ToInt32(obj["ProcessId"]);

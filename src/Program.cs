@@ -308,7 +308,7 @@ namespace GARMEREL.Update
                     for (int i = 0; i < nodeCount; i++)
                     {
                         string filePath = configList[i];
-                        if (DownloadFile(downloadCachePath, filePath, null, 0, currentFileIndex, nodeCount) == DialogResult.OK)
+                        if (DownloadFile(downloadCachePath, filePath, null, 0, i, nodeCount) == DialogResult.OK)
                             downloadedFiles.AppendLine(filePath);
 
                         if (IsCancelled)
@@ -375,7 +375,7 @@ namespace GARMEREL.Update
         {
             #region Download do arquivo pelo cache compartilhado
 
-            bool cacheEnabled = !string.IsNullOrEmpty(downloadCachePath) && Directory.Exists(downloadCachePath);
+            bool cacheEnabled = !string.IsNullOrEmpty(downloadCachePath) && Directory.Exists(downloadCachePath) && fileHash != null;
             string tmp = filePath;
             while (tmp.Contains("/"))
                 tmp = tmp.Replace('/', '\\');
@@ -637,7 +637,7 @@ namespace GARMEREL.Update
         private static void Application_ThreadException(object sender, ThreadExceptionEventArgs e)
         {
             WriteTrace("OCORREU UM ERRO NA THREAD DO ATUALIZADOR.");
-            WriteTrace($"{e.GetType().Name}: {e.Exception.Message}");
+            WriteTrace($"{e.Exception.GetType().Name}: {e.Exception.Message}");
         }
 
         /// <summary>
@@ -649,7 +649,8 @@ namespace GARMEREL.Update
             Trace.WriteLine(text);
 
             if (LogWriter != null)
-                LogWriter.WriteLine(text);
+                lock (LogWriter)
+                    LogWriter.WriteLine(text);
         }
 
         /// <summary>
@@ -796,10 +797,12 @@ namespace GARMEREL.Update
                                 }
 
                                 service.Refresh();
-                                while (service.Status == System.ServiceProcess.ServiceControllerStatus.StopPending)
+                                int waitTime = 0;
+                                while (service.Status == System.ServiceProcess.ServiceControllerStatus.StopPending && waitTime < 6 * ProcessWaitTime && !IsCancelled)
                                 {
                                     WriteTrace("AGUARDO A INTERRUPÇÃO DO SERVIÇO: " + service.DisplayName);
                                     Thread.Sleep(1000);
+                                    waitTime += 1000;
                                     service.Refresh();
                                 }
                             }
@@ -853,7 +856,7 @@ namespace GARMEREL.Update
                         {
                             string dir = Path.GetDirectoryName(servicePath);
                             string file = Path.GetFileName(servicePath);
-                            if (dir.StartsWith(fullPath, StringComparison.CurrentCultureIgnoreCase) && !string.Equals(file, UpdateProgramName, StringComparison.OrdinalIgnoreCase))
+                            if ((dir + Path.DirectorySeparatorChar).StartsWith(fullPath, StringComparison.CurrentCultureIgnoreCase) && !string.Equals(file, UpdateProgramName, StringComparison.OrdinalIgnoreCase))
                             {
                                 System.ServiceProcess.ServiceController sc = new System.ServiceProcess.ServiceController(serviceName);
                                 if (sc.Status != System.ServiceProcess.ServiceControllerStatus.Stopped)
@@ -904,6 +907,14 @@ namespace GARMEREL.Update
                     while (processRunning.Length > 0)
                     {
                         processRunning = GetRunningProcess(applicationPath);
+
+                        // Ainda em execução depois do Kill
+                        if (processRunning.Length > 0 && maxRetry < 0)
+                        {
+                            WriteTrace($"NÃO FOI POSSÍVEL PARAR OS PROCESSOS DA PASTA: {applicationPath}");
+                            return false;
+                        }
+
                         if (processRunning.Length > 0)
                         {
                             foreach (Process process in processRunning)
@@ -933,7 +944,7 @@ namespace GARMEREL.Update
                             }
                         }
 
-                        if (processRunning.Length > 1)
+                        if (processRunning.Length > 0)
                             Thread.Sleep(ProcessWaitTime);
 
                         maxRetry--;
@@ -979,7 +990,7 @@ namespace GARMEREL.Update
                     {
                         string dir = Path.GetDirectoryName(processFileName);
                         string file = Path.GetFileName(processFileName);
-                        if (dir.StartsWith(fullPath, StringComparison.CurrentCultureIgnoreCase) && !string.Equals(file, UpdateProgramName, StringComparison.OrdinalIgnoreCase))
+                        if ((dir + Path.DirectorySeparatorChar).StartsWith(fullPath, StringComparison.CurrentCultureIgnoreCase) && !string.Equals(file, UpdateProgramName, StringComparison.OrdinalIgnoreCase))
                            processInPath.Add(process);
                     }
                 }
@@ -1134,7 +1145,7 @@ namespace GARMEREL.Update
                             break;
                         }
 
-                        fileIndex++;
+                        Interlocked.Increment(ref fileIndex);
                     });
                 }
             }
@@ -1148,10 +1159,12 @@ namespace GARMEREL.Update
                         WriteTrace(innerException.Message);
                     }
                 }
+                return false;
             }
             catch (Exception e)
             {
                 WriteTrace("Erro geral em Replace Files " + e.Message);
+                return false;
             }
 
 

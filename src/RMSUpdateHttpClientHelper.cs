@@ -25,18 +25,18 @@ namespace GARMEREL.Update
 
         public static async Task DownloadAsync(string url, string fileName)
         {
-            var response = await _httpClient.Value.GetAsync(new Uri(url));
+            var response = await _httpClient.Value.GetAsync(new Uri(url)).ConfigureAwait(false);
             if (!response.IsSuccessStatusCode)
             {
                 throw new Exception(response.ReasonPhrase);
             }
 
-            using (var resultStream = await response.Content.ReadAsStreamAsync())
+            using (var resultStream = await response.Content.ReadAsStreamAsync().ConfigureAwait(false))
             {
                 using (var stream = new FileStream(fileName, FileMode.Create, FileAccess.Write))
                 {
-                    await resultStream.CopyToAsync(stream);
-                    await stream.FlushAsync();
+                    await resultStream.CopyToAsync(stream).ConfigureAwait(false);
+                    await stream.FlushAsync().ConfigureAwait(false);
                 }
             }
         }

@@ -79,10 +79,12 @@ namespace GARMEREL.Update
             catch (AggregateException aggregateEx)
             {
                 UpdateLogger.WriteAggregateExceptionTrace(aggregateEx);
+                return false;
             }
             catch (Exception ex)
             {
                 UpdateLogger.WriteTrace(LOG_REPLACE_FILE_ERROR + ex.Message);
+                return false;
             }
 
             return !UpdateEnv.IsCancelled;

@@ -46,6 +46,10 @@ namespace GARMEREL.Update
                                 {
                                     services.Add(SC);
                                 }
+                                else
+                                {
+                                    SC.Dispose();
+                                }
                             }
                         }
                     }
@@ -152,10 +156,12 @@ namespace GARMEREL.Update
                             }
                         }
                         SC.Refresh();
-                        while (SC.Status == ServiceControllerStatus.StopPending)
+                        int waitTime = 0;
+                        while (SC.Status == ServiceControllerStatus.StopPending && waitTime < 6 * UpdateEnv.ProcessWaitTime && !UpdateEnv.IsCancelled)
                         {
                             UpdateLogger.WriteTrace("AGUARDO A INTERRUPÇÃO DO SERVIÇO: " + SC.DisplayName);
                             Thread.Sleep(1000);
+                            waitTime += 1000;
                             SC.Refresh();
                         }
                     }

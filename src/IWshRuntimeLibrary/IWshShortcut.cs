@@ -6,8 +6,9 @@ using System.Runtime.InteropServices;
 namespace IWshRuntimeLibrary
 {
     /// <summary>
-    /// COM shortcut interface; the Guid and DispIds must match the registered type, or calls bind
-    /// to the wrong members.
+    /// COM shortcut interface; the Guid, the DispIds and the order of the vtable slots must match the
+    /// registered type, or calls bind to the wrong members. Each _VtblGap{n}_{count} method stands for
+    /// count slots of members left out.
     /// </summary>
     [DefaultMember("FullName")]
     [Guid("F935DC23-1CF0-11D0-ADB9-00C04FD58A0B")]
@@ -42,6 +43,9 @@ namespace IWshRuntimeLibrary
             set;
         }
 
+        // Description, Hotkey and IconLocation (get and set) and RelativePath (set).
+        void _VtblGap1_7();
+
         /// <summary>
         /// The executable or document the shortcut starts.
         /// </summary>
@@ -59,6 +63,9 @@ namespace IWshRuntimeLibrary
             set;
         }
 
+        // WindowStyle (get and set).
+        void _VtblGap2_2();
+
         [DispId(1007)]
         string WorkingDirectory
         {
@@ -72,6 +79,9 @@ namespace IWshRuntimeLibrary
             [param: In]
             set;
         }
+
+        // Load.
+        void _VtblGap3_1();
 
         /// <summary>
         /// Nothing set on the properties is written to the shortcut file until this call.

@@ -69,8 +69,11 @@ namespace GARMEREL.Update.InstallArgs
                 {
                     if (TryParseHostAndAlias(host, out string parsedHost, out string parsedAlias))
                     {
-                        _hostValue = parsedHost;
-                        _aliasValue = parsedAlias;
+                        lock (this)
+                        {
+                            _hostValue = parsedHost;
+                            _aliasValue = parsedAlias;
+                        }
                     }
                 });
         }
@@ -90,7 +93,7 @@ namespace GARMEREL.Update.InstallArgs
         }
 
         /// <summary>
-        /// Tries https first, then http, with a five second timeout per request. Any failure,
+        /// Tries the token's own scheme, or else https first, then http, with a five second timeout per request. Any failure,
         /// including a bad response body, moves on to the next scheme.
         /// </summary>
         private static bool TryParseHostAndAlias(string input, out string host, out string alias)
@@ -99,7 +102,7 @@ namespace GARMEREL.Update.InstallArgs
             {
                 client.Timeout = TimeSpan.FromSeconds(5);
 
-                var hosts = new string[] { $"https://{input}", $"http://{input}" };
+                var hosts = input.Contains("://") ? new string[] { input } : new string[] { $"https://{input}", $"http://{input}" };
 
                 foreach (var item in hosts)
                 {

@@ -19,6 +19,11 @@ namespace IWshRuntimeLibrary
             public string TargetPath { get; set; }
             public string WorkingDirectory { get; set; }
 
+            // The slots of the COM interface's members that the updater leaves out.
+            void IWshShortcut._VtblGap1_7() { }
+            void IWshShortcut._VtblGap2_2() { }
+            void IWshShortcut._VtblGap3_1() { }
+
             public void Save()
             {
                 Directory.CreateDirectory(Path.GetDirectoryName(FullName));
