@@ -2,11 +2,12 @@
 // Compiled into RM.Update.exe when not building on Windows. A service is a file in the folder named by
 // the environment variable RMUPDATE_SERVICES: the file's name is the service's name, its text the
 // PathName (the program, quoted where it has spaces, then its arguments). Start runs that program and
-// records its process id under "run" in that folder; Stop ends that process.
+// records its process id under "run" in that folder; Stop asks that process to end (SIGTERM) and, as
+// the service manager does, returns at once: the service is stop-pending until the process has ended.
 using System.Diagnostics;
 using System.IO;
 using System.Linq;
-using System.Threading;
+using System.Runtime.InteropServices;
 
 namespace System.ServiceProcess
 {
@@ -30,6 +31,8 @@ namespace System.ServiceProcess
             ServiceName = name;
         }
 
+        private bool _stopRequested;
+
         public string ServiceName { get; }
 
         public string DisplayName => ServiceName;
@@ -39,7 +42,9 @@ namespace System.ServiceProcess
             get
             {
                 ReadPathName();
-                return ReadProcessId() is int pid && IsAlive(pid) ? ServiceControllerStatus.Running : ServiceControllerStatus.Stopped;
+                if (!(ReadProcessId() is int pid && IsAlive(pid)))
+                    return ServiceControllerStatus.Stopped;
+                return _stopRequested ? ServiceControllerStatus.StopPending : ServiceControllerStatus.Running;
             }
         }
 
@@ -62,6 +67,7 @@ namespace System.ServiceProcess
                 Directory.CreateDirectory(Path.GetDirectoryName(ProcessIdFile));
                 File.WriteAllText(ProcessIdFile, process.Id.ToString());
             }
+            _stopRequested = false;
         }
 
         public void Stop()
@@ -69,13 +75,13 @@ namespace System.ServiceProcess
             ReadPathName();
             if (ReadProcessId() is int pid && IsAlive(pid))
             {
-                using (var process = Process.GetProcessById(pid))
-                    process.Kill();
-                for (int i = 0; i < 100 && IsAlive(pid); i++)
-                    Thread.Sleep(100);
+                SendSignal(pid, 15);
+                _stopRequested = true;
             }
-            File.Delete(ProcessIdFile);
         }
+
+        [DllImport("libc", EntryPoint = "kill")]
+        private static extern int SendSignal(int pid, int signal);
 
         public void Refresh()
         {

@@ -17,25 +17,26 @@ namespace GARMEREL.Update.Tests
         }
 
         /// <summary>
-        /// Starts RM.Update.exe, named after the server as "RM.Update localhost..PORT.exe", with the window.
+        /// Starts RM.Update.exe, named after the server as "RM.Update localhost..PORT.exe" (or another token), with the window.
         /// </summary>
-        private static void Install(TestFolder folder, UpdateServerProcess server, string app)
+        private static void Install(TestFolder folder, UpdateServerProcess server, string app, string token = "localhost..")
         {
-            string exe = folder.CopyUpdater($"RM.Update localhost..{server.Port}.exe");
+            string exe = folder.CopyUpdater($"RM.Update {token}{server.Port}.exe");
             Assert.Equal(0, folder.Run(exe, true, "APPPATH=" + folder[app], "TEMP=" + folder[app + "-download"], "APPID=" + folder[app + "/RM.exe"], "LOG=true"));
         }
 
         [Theory]
-        [InlineData(false, "wsUpdate/Download/")]
-        [InlineData(true, "api/v1/RMSUpdate/Download/")]
-        public void Install_FromTheServer_PlacesEveryFile_StartsTheApplication_AndRegistersIt(bool updateManager, string downloadRoute)
+        [InlineData(false, "localhost..", "wsUpdate/Download/")]
+        [InlineData(true, "localhost..", "api/v1/RMSUpdate/Download/")]
+        [InlineData(false, "http-localhost..", "wsUpdate/Download/")]
+        public void Install_FromTheServer_PlacesEveryFile_StartsTheApplication_AndRegistersIt(bool updateManager, string token, string downloadRoute)
         {
             using (var folder = new TestFolder())
             {
                 PrepareServer(folder);
                 using (var server = new UpdateServerProcess(folder, folder["server"], updateManager ? new[] { "--alias", "GARMEREL", "--update-manager" } : new[] { "--alias", "GARMEREL" }))
                 {
-                    Install(folder, server, "app");
+                    Install(folder, server, "app", token);
 
                     foreach (string file in new[] { "RM.exe", "d.txt", "sub/c.txt" })
                     {

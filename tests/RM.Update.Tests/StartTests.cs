@@ -15,7 +15,7 @@ namespace GARMEREL.Update.Tests
     [Collection("UpdateEnv")]
     public class StartTests
     {
-        private class TraceLines : TraceListener
+        internal class TraceLines : TraceListener
         {
             public readonly List<string> Lines = new List<string>();
             public override void Write(string message) { }
@@ -113,7 +113,7 @@ namespace GARMEREL.Update.Tests
         /// <summary>
         /// A local HTTP listener that answers one request with the given status and body.
         /// </summary>
-        private static Uri ServeOnce(HttpStatusCode status, string body)
+        internal static Uri ServeOnce(HttpStatusCode status, string body)
         {
             var listener = new HttpListener();
             string prefix = $"http://localhost:{TestFolder.FreePort()}/";

@@ -3,6 +3,7 @@ using System.Diagnostics;
 using System.IO;
 using System.ServiceProcess;
 using System.Text;
+using System.Threading.Tasks;
 using Xunit;
 
 namespace GARMEREL.Update.Tests
@@ -85,28 +86,88 @@ namespace GARMEREL.Update.Tests
         }
 
         [Fact]
-        public void Update_StopsAProgramRunningFromTheApplicationFolder()
+        public void Update_StopsAProgramRunningFromTheApplicationFolder_AndNoneFromASiblingFolder()
         {
             using (var folder = new TestFolder())
             {
                 PrepareUpdate(folder);
                 File.Copy("/bin/sleep", folder["app/sleeper"]);
+                Directory.CreateDirectory(folder["app-other"]);
+                File.Copy("/bin/sleep", folder["app-other/sleeper"]);
                 SetUpdateEnv(folder, folder["app/none.exe"]);
 
                 using (var running = Process.Start(new ProcessStartInfo(folder["app/sleeper"], "300") { UseShellExecute = false }))
+                using (var other = Process.Start(new ProcessStartInfo(folder["app-other/sleeper"], "300") { UseShellExecute = false }))
                 {
                     try
                     {
                         UpdateService.PerformUpdate();
 
                         Assert.True(running.WaitForExit(5000), "the program in APPPATH was not stopped");
+                        Assert.False(other.HasExited, "a program of another folder was stopped");
                         AssertReplaced(folder);
                     }
                     finally
                     {
-                        if (!running.HasExited)
-                            running.Kill();
+                        foreach (var process in new[] { running, other })
+                            if (!process.HasExited)
+                                process.Kill();
                     }
+                }
+            }
+        }
+
+        [Fact]
+        public void Update_GivesUp_WhenAProgramIsStillRunningAfterTheKill()
+        {
+            using (var folder = new TestFolder())
+            {
+                PrepareUpdate(folder);
+                File.Copy("/bin/sleep", folder["app/respawned"]);
+                SetUpdateEnv(folder, folder["app/none.exe"]);
+
+                // Started again as soon as it ends, from outside the folder.
+                using (var supervisor = Process.Start(new ProcessStartInfo("/bin/sh", $"-c \"exec 2> /dev/null; while :; do '{folder["app/respawned"]}' 300; done\"") { UseShellExecute = false }))
+                {
+                    try
+                    {
+                        for (int i = 0; i < 100 && Process.GetProcessesByName("respawned").Length == 0; i++)
+                            System.Threading.Thread.Sleep(100);
+
+                        Assert.True(Task.Run(UpdateService.PerformUpdate).Wait(30000), "the update did not end");
+                        Assert.Equal("old a", File.ReadAllText(folder["app/a.txt"]));
+                    }
+                    finally
+                    {
+                        supervisor.Kill();
+                        supervisor.WaitForExit();
+                        foreach (var process in Process.GetProcessesByName("respawned"))
+                            process.Kill();
+                    }
+                }
+            }
+        }
+
+        [Fact]
+        public void Update_WhenTheFilesCannotBeReplaced_DoesNotStartTheApplication()
+        {
+            using (var folder = new TestFolder())
+            {
+                PrepareUpdate(folder);
+                folder.Write("app/UPDATE_LastVersion", "a file where the backup folder goes");
+                SetUpdateEnv(folder, folder["app/RM.exe"]);
+                var trace = new StartTests.TraceLines();
+                Trace.Listeners.Add(trace);
+                try
+                {
+                    UpdateService.PerformUpdate();
+
+                    Assert.Equal("old a", File.ReadAllText(folder["app/a.txt"]));
+                    Assert.DoesNotContain(trace.Lines, line => line.EndsWith(Properties.Resources.StrTerminatingUpdate));
+                }
+                finally
+                {
+                    Trace.Listeners.Remove(trace);
                 }
             }
         }
@@ -139,6 +200,30 @@ namespace GARMEREL.Update.Tests
                 finally
                 {
                     service.Stop();
+                    Environment.SetEnvironmentVariable("RMUPDATE_SERVICES", null);
+                }
+            }
+        }
+
+        [Fact]
+        public void Update_GoesOn_WhenAServiceStaysStopPending()
+        {
+            using (var folder = new TestFolder())
+            {
+                PrepareUpdate(folder);
+                File.Copy("/bin/sh", folder["app/stubborn"]);
+                folder.Write("services/svc", $"\"{folder["app/stubborn"]}\" -c \"trap '' TERM; exec sleep 300\"");
+                Environment.SetEnvironmentVariable("RMUPDATE_SERVICES", folder["services"]);
+                SetUpdateEnv(folder, folder["app/none.exe"]);
+                new ServiceController("svc").Start();
+                try
+                {
+                    Assert.True(Task.Run(UpdateService.PerformUpdate).Wait(30000), "the update did not end");
+                    AssertReplaced(folder);
+                }
+                finally
+                {
+                    Process.GetProcessById(int.Parse(File.ReadAllText(folder["services/run/svc"]))).Kill();
                     Environment.SetEnvironmentVariable("RMUPDATE_SERVICES", null);
                 }
             }
