@@ -56,7 +56,7 @@ namespace GARMEREL.Update
 
                 UpdateEnv.UpdateProgress(UpdateEnv.IsInstall ? Properties.Resources.StrInstallingFiles : Properties.Resources.StrUpdatingFiles, 0, 0);
 
-                var input = Path.Combine(downloadPath, "_filelist.dat");
+                var input = Path.Combine(downloadPath, UpdateEnv.UpdateListFileName);
                 if (!File.Exists(input))
                 {
                     return !UpdateEnv.IsCancelled;
@@ -113,7 +113,7 @@ namespace GARMEREL.Update
 
             int currentIndex = Interlocked.Increment(ref fileIndex);
 
-            if (string.Compare(Path.GetFileName(filePath), "RM.Update.exe", true) == 0)
+            if (string.Compare(Path.GetFileName(filePath), UpdateEnv.UpdateProgramName, true) == 0)
             {
                 return;
             }

@@ -39,7 +39,7 @@ namespace GARMEREL.Update
                             String sDir = Path.GetDirectoryName(sPath);
                             String sFile = Path.GetFileName(sPath);
                             bool isinPath = (sDir + Path.DirectorySeparatorChar).StartsWith(appPath, StringComparison.CurrentCultureIgnoreCase);
-                            if ((isinPath) && (string.Compare(sFile, "RM.Update.exe", ignoreCase: true) != 0))
+                            if ((isinPath) && (string.Compare(sFile, UpdateEnv.UpdateProgramName, ignoreCase: true) != 0))
                             {
                                 ServiceController SC = new ServiceController(serviceName);
                                 if (SC.Status != ServiceControllerStatus.Stopped)
