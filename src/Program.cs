@@ -1,3 +1,5 @@
+using GARMEREL.Update.InstallArgs;
+using GARMEREL.Update.Services;
 using Microsoft.Win32;
 using System;
 using System.Collections.Generic;
@@ -133,7 +135,7 @@ namespace GARMEREL.Update
 
             // O Update Manager só é consultado na instalação, quando o host é conhecido
             if (UpdateEnv.IsInstall)
-                UpdateEnv.IsUpdateManager = GARMEREL.Update.Services.UpdateServerHandlerCore.IsActive();
+                UpdateEnv.IsUpdateManager = UpdateServerHandlerCore.IsActive();
 
             // Verifica se a aplicação pode interagir com o usuário (no Mono UserInteractive é sempre false: um DISPLAY definido também conta)
             if (Environment.UserInteractive || !string.IsNullOrEmpty(Environment.GetEnvironmentVariable("DISPLAY")))
@@ -151,21 +153,17 @@ namespace GARMEREL.Update
 
         static bool ValidateRemoteCertificate(object sender, X509Certificate certificate, X509Chain chain, SslPolicyErrors sslPolicyErrors) => sslPolicyErrors == SslPolicyErrors.None;
 
-
         static void CreateShortcut()
         {
-            if (!string.IsNullOrEmpty(GARMEREL.Update.InstallArgs.InstallArgsResolver.Default.GetAliasName()))
+            if (!string.IsNullOrEmpty(InstallArgsResolver.Default.GetAliasName()))
             {
                 string shortcutPath = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.Desktop), "RM.lnk");
                 var shell = (IWshRuntimeLibrary.WshShell)Activator.CreateInstance(Type.GetTypeFromCLSID(new Guid("72C24DD5-D70A-438B-8A42-98424B88AFB8")));
                 IWshRuntimeLibrary.IWshShortcut shortcut = shell.CreateShortcut(shortcutPath) as IWshRuntimeLibrary.IWshShortcut;
                 shortcut.TargetPath = Path.Combine(ApplicationPath, "RM.exe");
-                shortcut.Arguments = "ALIASFILTER=" + GARMEREL.Update.InstallArgs.InstallArgsResolver.Default.GetAliasName();
+                shortcut.Arguments = "ALIASFILTER=" + InstallArgsResolver.Default.GetAliasName();
                 shortcut.WorkingDirectory = ApplicationPath;
                 shortcut.Save();
-
-
-
             }
         }
 
@@ -174,8 +172,6 @@ namespace GARMEREL.Update
         /// </summary>
         internal static void Terminate()
         {
-
-   
             UpdateLogger.WriteTrace("TÉRMINO DA ATUALIZAÇÃO DO SISTEMA. DURAÇÃO: " + (DateTime.Now - UpdateEnv.StartTime).ToString());
             Win32.CreateShortcut();
 
@@ -190,8 +186,6 @@ namespace GARMEREL.Update
 
         #region "Download"
 
-
-
         /// <summary>
         /// Base Storage blob helper
         /// </summary>
@@ -199,9 +193,9 @@ namespace GARMEREL.Update
         {
             get
             {
-                if (_blobHelper == null && !string.IsNullOrEmpty(GARMEREL.Update.Properties.Resources.InstallStorage) && !string.IsNullOrEmpty(GARMEREL.Update.Properties.Resources.InstallStorageKey) && !string.IsNullOrEmpty(GARMEREL.Update.Properties.Resources.InstallStorageContainer))
+                if (_blobHelper == null && !string.IsNullOrEmpty(Properties.Resources.InstallStorage) && !string.IsNullOrEmpty(Properties.Resources.InstallStorageKey) && !string.IsNullOrEmpty(Properties.Resources.InstallStorageContainer))
                 {
-                    _blobHelper = new BlobHelper(GARMEREL.Update.Properties.Resources.InstallStorage, GARMEREL.Update.Properties.Resources.InstallStorageKey);
+                    _blobHelper = new BlobHelper(Properties.Resources.InstallStorage, Properties.Resources.InstallStorageKey);
                 }
 
                 return _blobHelper;
@@ -216,7 +210,7 @@ namespace GARMEREL.Update
             if (IsCancelled)
                 return false;
 
-            UpdateProgress(GARMEREL.Update.Properties.Resources.StrDownloadingFiles);
+            UpdateProgress(Properties.Resources.StrDownloadingFiles);
 
             WriteTrace("CARREGANDO LISTA DE ARQUIVOS PARA DOWNLOAD.");
 
@@ -228,7 +222,7 @@ namespace GARMEREL.Update
                 client.Proxy.Credentials = CredentialCache.DefaultNetworkCredentials;
                 try
                 {
-                    fileListXml = client.DownloadString($"{GARMEREL.Update.InstallArgs.InstallArgsResolver.Default.GetHost()}/wsUpdate/LoadFileList/client");
+                    fileListXml = client.DownloadString($"{InstallArgsResolver.Default.GetHost()}/wsUpdate/LoadFileList/client");
                 }
                 catch (Exception ex)
                 {
@@ -236,7 +230,7 @@ namespace GARMEREL.Update
                     if (ex is WebException webEx && webEx.Response != null && webEx.Response.Headers["Error"] != null)
                         errorMessage = webEx.Response.Headers["Error"];
 
-                    UpdateProgress($"{GARMEREL.Update.Properties.Resources.StrErrorDownloadingFileList}{Environment.NewLine}{GARMEREL.Update.Properties.Resources.StrCaptionError} {errorMessage}", -1, -1);
+                    UpdateProgress($"{Properties.Resources.StrErrorDownloadingFileList}{Environment.NewLine}{Properties.Resources.StrCaptionError} {errorMessage}", -1, -1);
                     WriteTrace($"OCORREU UM ERRO CARREGANDO A LISTA DE ARQUIVOS PARA DOWNLOAD.\r\nERRO: {errorMessage}\r\n{ex.StackTrace}");
                     return false;
                 }
@@ -252,7 +246,7 @@ namespace GARMEREL.Update
                 client.Proxy.Credentials = CredentialCache.DefaultNetworkCredentials;
                 try
                 {
-                    downloadCachePath = client.DownloadString($"{GARMEREL.Update.InstallArgs.InstallArgsResolver.Default.GetHost()}/wsUpdate/GetDownloadCachePath");
+                    downloadCachePath = client.DownloadString($"{InstallArgsResolver.Default.GetHost()}/wsUpdate/GetDownloadCachePath");
                 }
                 catch (Exception ex)
                 {
@@ -271,7 +265,7 @@ namespace GARMEREL.Update
             }
             catch (Exception ex)
             {
-                UpdateProgress($"{GARMEREL.Update.Properties.Resources.StrErrorProcessingFileList}{Environment.NewLine}{GARMEREL.Update.Properties.Resources.StrCaptionError} {ex.Message}", -1, -1);
+                UpdateProgress($"{Properties.Resources.StrErrorProcessingFileList}{Environment.NewLine}{Properties.Resources.StrCaptionError} {ex.Message}", -1, -1);
                 WriteTrace($"OCORREU UM ERRO PROCESSANDO A LISTA DE ARQUIVOS PARA DOWNLOAD.\r\nERRO: {ex.Message}\r\n{ex.StackTrace}");
                 return false;
             }
@@ -300,9 +294,9 @@ namespace GARMEREL.Update
                         return false;
                 }
 
-                if (BlobHelper != null && !string.IsNullOrEmpty(GARMEREL.Update.Properties.Resources.InstallStorageConfigContainer))
+                if (BlobHelper != null && !string.IsNullOrEmpty(Properties.Resources.InstallStorageConfigContainer))
                 {
-                    var configList = BlobHelper.ListBlobs(GARMEREL.Update.Properties.Resources.InstallStorageConfigContainer);
+                    var configList = BlobHelper.ListBlobs(Properties.Resources.InstallStorageConfigContainer);
                     nodeCount = configList.Count;
 
                     for (int i = 0; i < nodeCount; i++)
@@ -329,7 +323,7 @@ namespace GARMEREL.Update
             }
             catch (Exception ex)
             {
-                UpdateProgress($"{GARMEREL.Update.Properties.Resources.StrErrorDownloadFiles}{Environment.NewLine}{GARMEREL.Update.Properties.Resources.StrCaptionError} {ex.Message}", -1, -1);
+                UpdateProgress($"{Properties.Resources.StrErrorDownloadFiles}{Environment.NewLine}{Properties.Resources.StrCaptionError} {ex.Message}", -1, -1);
                 WriteTrace($"OCORREU UM ERRO FAZENDO O DOWNLOAD DOS ARQUIVOS DO SERVIDOR.\r\nERRO: {ex.Message}\r\n{ex.StackTrace}");
                 return false;
             }
@@ -376,27 +370,27 @@ namespace GARMEREL.Update
             #region Download do arquivo pelo cache compartilhado
 
             bool cacheEnabled = !string.IsNullOrEmpty(downloadCachePath) && Directory.Exists(downloadCachePath) && fileHash != null;
-            string tmp = filePath;
-            while (tmp.Contains("/"))
-                tmp = tmp.Replace('/', '\\');
+            string localFileName = filePath;
+            while (localFileName.Contains("/"))
+                localFileName = localFileName.Replace('/', '\\');
 
             string downloadCacheFilePath = null;
 
             if (cacheEnabled)
             {
                 string hash = BitConverter.ToString(Convert.FromBase64String(fileHash)).Replace("-", string.Empty);
-                downloadCacheFilePath = Path.Combine(downloadCachePath, $"{tmp}.{hash}");
+                downloadCacheFilePath = Path.Combine(downloadCachePath, $"{localFileName}.{hash}");
             }
 
-            tmp = Path.Combine(DownloadPath, tmp);
+            localFileName = Path.Combine(DownloadPath, localFileName);
 
-            if (!IsPathInside(DownloadPath, tmp) || (cacheEnabled && !IsPathInside(downloadCachePath, downloadCacheFilePath)))
+            if (!IsPathInside(DownloadPath, localFileName) || (cacheEnabled && !IsPathInside(downloadCachePath, downloadCacheFilePath)))
             {
                 WriteTrace($"CAMINHO DE ARQUIVO INVÁLIDO: {filePath}");
                 return DialogResult.Ignore;
             }
 
-            if (File.Exists(tmp) && IsSameFile(fileSize, fileHash, tmp))
+            if (File.Exists(localFileName) && IsSameFile(fileSize, fileHash, localFileName))
                 return DialogResult.OK;
 
             if (cacheEnabled)
@@ -405,17 +399,17 @@ namespace GARMEREL.Update
                 {
                     if (IsSameFile(fileSize, fileHash, downloadCacheFilePath))
                     {
-                        UpdateProgress($"{GARMEREL.Update.Properties.Resources.StrDownloadingFile} {filePath}", fileIndex, fileCount);
+                        UpdateProgress($"{Properties.Resources.StrDownloadingFile} {filePath}", fileIndex, fileCount);
                         try
                         {
-                            File.Copy(downloadCacheFilePath, tmp, true);
+                            File.Copy(downloadCacheFilePath, localFileName, true);
                             return DialogResult.OK;
                         }
                         catch (Exception ex)
                         {
                             WriteTrace($"ERRO COPIANDO ARQUIVO A PARTIR DA PASTA DE CACHE DE DOWNLOAD: {filePath}");
                             WriteTrace($"ARQUIVO DO CACHE: {downloadCacheFilePath}");
-                            WriteTrace($"{ex.GetType()?.ToString()}: {ex.Message}");
+                            WriteTrace($"{ex.GetType()}: {ex.Message}");
                         }
                     }
                     else
@@ -435,7 +429,7 @@ namespace GARMEREL.Update
 
             #endregion
 
-            UpdateProgress($"{GARMEREL.Update.Properties.Resources.StrDownloadingFile} {filePath}", fileIndex, fileCount);
+            UpdateProgress($"{Properties.Resources.StrDownloadingFile} {filePath}", fileIndex, fileCount);
 
             int maxRetryCount = 3;
             while (true)
@@ -448,11 +442,11 @@ namespace GARMEREL.Update
                     byte[] result = null;
                     if (BlobHelper != null)
                     {
-                        result = BlobHelper.GetBlob(GARMEREL.Update.Properties.Resources.InstallStorageContainer, filePath);
+                        result = BlobHelper.GetBlob(Properties.Resources.InstallStorageContainer, filePath);
                     }
                     else
                     {
-                        string remoteUrl = $"{GARMEREL.Update.InstallArgs.InstallArgsResolver.Default.GetHost()}/wsUpdate/Download/{filePath}";
+                        string remoteUrl = $"{InstallArgsResolver.Default.GetHost()}/wsUpdate/Download/{filePath}";
 
                         using (var client = new WebClient())
                         {
@@ -464,24 +458,24 @@ namespace GARMEREL.Update
 
                     if (result != null && result.Length > 0)
                     {
-                        if (File.Exists(tmp))
-                            File.Delete(tmp);
+                        if (File.Exists(localFileName))
+                            File.Delete(localFileName);
                         else
                         {
-                            string folderName = Path.GetDirectoryName(tmp);
+                            string folderName = Path.GetDirectoryName(localFileName);
                             if (!Directory.Exists(folderName))
                                 Directory.CreateDirectory(folderName);
                         }
-                        File.WriteAllBytes(tmp, result);
+                        File.WriteAllBytes(localFileName, result);
 
                         if (cacheEnabled)
                         {
-                            try { File.Copy(tmp, downloadCacheFilePath, true); }
+                            try { File.Copy(localFileName, downloadCacheFilePath, true); }
                             catch (Exception ex)
                             {
                                 WriteTrace($"ERRO AO COPIAR ARQUIVO BAIXADO PARA A PASTA DE CACHE DE DOWNLOAD: {filePath}");
                                 WriteTrace($"ARQUIVO DO CACHE: {downloadCacheFilePath}");
-                                WriteTrace($"{ex.GetType()?.ToString()}: {ex.Message}");
+                                WriteTrace($"{ex.GetType()}: {ex.Message}");
                             }
                         }
                     }
@@ -492,7 +486,7 @@ namespace GARMEREL.Update
                 catch (Exception ex)
                 {
                     WriteTrace($"ERRO NO DOWNLOAD DO ARQUIVO: {filePath}");
-                    WriteTrace($"{ex.GetType()?.ToString()}: {ex.Message}");
+                    WriteTrace($"{ex.GetType()}: {ex.Message}");
 
                     if (IsCancelled)
                         return DialogResult.Cancel;
@@ -506,7 +500,7 @@ namespace GARMEREL.Update
                         return DialogResult.Ignore;
                     }
 
-                    DialogResult answer = MessageBox.Show($"{string.Format(GARMEREL.Update.Properties.Resources.StrDownloadError, filePath, ex.Message)}", GARMEREL.Update.Properties.Resources.StrErrorDialogCaption, MessageBoxButtons.AbortRetryIgnore, MessageBoxIcon.Exclamation);
+                    DialogResult answer = MessageBox.Show(string.Format(Properties.Resources.StrDownloadError, filePath, ex.Message), Properties.Resources.StrErrorDialogCaption, MessageBoxButtons.AbortRetryIgnore, MessageBoxIcon.Exclamation);
                     if (answer == DialogResult.Abort)
                         throw ex;
 
@@ -514,7 +508,7 @@ namespace GARMEREL.Update
                         continue;
 
                     return DialogResult.Ignore;
-                };
+                }
 
             }
         }
@@ -529,7 +523,7 @@ namespace GARMEREL.Update
             using (var resultStream = new MemoryStream())
             {
                 zipStream.CopyTo(resultStream);
-                return  resultStream.ToArray();
+                return resultStream.ToArray();
             }
         }
         #endregion
@@ -550,7 +544,7 @@ namespace GARMEREL.Update
                 while (!CheckWriteAccess(ApplicationPath))
                 {
                     WriteTrace("ERRO! O USUÁRIO NÃO POSSUI PERMISSÃO DE ESCRITA NA PASTA DO RM!");
-                    if (FormInstance == null || MessageBox.Show($"{GARMEREL.Update.Properties.Resources.StrInstallFolderWriteErro}", GARMEREL.Update.Properties.Resources.StrErrorDialogCaption, MessageBoxButtons.RetryCancel, MessageBoxIcon.Exclamation) != DialogResult.Retry)
+                    if (FormInstance == null || MessageBox.Show(Properties.Resources.StrInstallFolderWriteErro, Properties.Resources.StrErrorDialogCaption, MessageBoxButtons.RetryCancel, MessageBoxIcon.Exclamation) != DialogResult.Retry)
                         return;
                 }
 
@@ -627,7 +621,7 @@ namespace GARMEREL.Update
             catch (Exception ex)
             {
                 WriteTrace("OCORREU UM ERRO ACESSANDO O ARQUIVO DE LOG DE ATUALIZAÇÃO.");
-                WriteTrace($"{ex.GetType()?.ToString()}: {ex.Message}");
+                WriteTrace($"{ex.GetType()}: {ex.Message}");
             }
         }
 
@@ -698,14 +692,14 @@ namespace GARMEREL.Update
                                 catch (Exception ex)
                                 {
                                     WriteTrace("OCORREU UM ERRO CONVERTENDO OS ARGUMENTOS DA LINHA DE COMANDO.");
-                                    WriteTrace($"{ex.GetType()?.ToString()}: {ex.Message}");
+                                    WriteTrace($"{ex.GetType()}: {ex.Message}");
                                 }
                                 break;
                             case "LOG":
                                 LogEnabled = (string.Compare(argValue, "true", true) == 0);
                                 break;
                         }
-                    };
+                    }
                 }
             }
             return (!string.IsNullOrEmpty(ApplicationId) && !string.IsNullOrEmpty(ApplicationPath) && !string.IsNullOrEmpty(DownloadPath));
@@ -724,8 +718,8 @@ namespace GARMEREL.Update
                 if (IsCancelled) return;
                 try
                 {
-                    using (System.ServiceProcess.ServiceController controller = new System.ServiceProcess.ServiceController(serviceName))
-                        if (controller.Status == System.ServiceProcess.ServiceControllerStatus.Stopped)
+                    using (ServiceController controller = new ServiceController(serviceName))
+                        if (controller.Status == ServiceControllerStatus.Stopped)
                         {
                             WriteTrace("REINICIANDO O SERVIÇO: " + serviceName);
                             controller.Start();
@@ -734,7 +728,7 @@ namespace GARMEREL.Update
                 catch (Exception ex)
                 {
                     WriteTrace("OCORREU UM REINIANDO O SERVIÇO: " + serviceName);
-                    WriteTrace($"{ex.GetType()?.ToString()}: {ex.Message}");
+                    WriteTrace($"{ex.GetType()}: {ex.Message}");
                 }
             }
             StoppedServices.Clear();
@@ -743,9 +737,9 @@ namespace GARMEREL.Update
         /// <summary>
         /// Libera a lista de serviços
         /// </summary>
-        private static void FreeServiceList(System.ServiceProcess.ServiceController[] serviceList)
+        private static void FreeServiceList(ServiceController[] serviceList)
         {
-            foreach (System.ServiceProcess.ServiceController service in serviceList)
+            foreach (ServiceController service in serviceList)
                 service.Dispose();
         }
 
@@ -757,7 +751,7 @@ namespace GARMEREL.Update
             if (IsCancelled)
                 return false;
 
-            UpdateProgress($"{GARMEREL.Update.Properties.Resources.StrWaitingServices}");
+            UpdateProgress(Properties.Resources.StrWaitingServices);
             try
             {
                 var servicesRunning = GetRunningServices(applicationPath);
@@ -774,15 +768,15 @@ namespace GARMEREL.Update
                     {
                         try
                         {
-                            foreach (System.ServiceProcess.ServiceController service in servicesRunning)
+                            foreach (ServiceController service in servicesRunning)
                             {
                                 if (IsCancelled)
                                     return false;
 
-                                if (service.Status != System.ServiceProcess.ServiceControllerStatus.Stopped)
+                                if (service.Status != ServiceControllerStatus.Stopped)
                                 {
 
-                                    UpdateProgress($"{GARMEREL.Update.Properties.Resources.StrStoppingService} '{service.DisplayName}'...");
+                                    UpdateProgress($"{Properties.Resources.StrStoppingService} '{service.DisplayName}'...");
                                     try
                                     {
                                         service.Stop();
@@ -792,13 +786,13 @@ namespace GARMEREL.Update
                                     catch (Exception ex)
                                     {
                                         WriteTrace($"OCORREU UM ERRO PARANDO O SERVIÇO: {service.DisplayName}");
-                                        WriteTrace($"{ex.GetType()?.ToString()}: {ex.Message}");
+                                        WriteTrace($"{ex.GetType()}: {ex.Message}");
                                     }
                                 }
 
                                 service.Refresh();
                                 int waitTime = 0;
-                                while (service.Status == System.ServiceProcess.ServiceControllerStatus.StopPending && waitTime < 6 * ProcessWaitTime && !IsCancelled)
+                                while (service.Status == ServiceControllerStatus.StopPending && waitTime < 6 * ProcessWaitTime && !IsCancelled)
                                 {
                                     WriteTrace("AGUARDO A INTERRUPÇÃO DO SERVIÇO: " + service.DisplayName);
                                     Thread.Sleep(1000);
@@ -814,7 +808,7 @@ namespace GARMEREL.Update
             catch (Exception ex)
             {
                 WriteTrace("OCORREU UM ERRO AO TENTAR PARAR OS APLICATIVOS!");
-                WriteTrace($"{ex.GetType()?.ToString()}: {ex.Message}");
+                WriteTrace($"{ex.GetType()}: {ex.Message}");
                 return false;
             }
 
@@ -824,7 +818,7 @@ namespace GARMEREL.Update
         /// <summary>
         /// Obtém a lista de serviços que estão rodando na instalação
         /// </summary>
-        private static System.ServiceProcess.ServiceController[] GetRunningServices(string applicationPath)
+        private static ServiceController[] GetRunningServices(string applicationPath)
         {
 
             #region "Trata o caminho da instalação"
@@ -833,7 +827,7 @@ namespace GARMEREL.Update
                 fullPath = fullPath + Path.DirectorySeparatorChar.ToString();
             #endregion
 
-            List<System.ServiceProcess.ServiceController> serviceInPath = new List<System.ServiceProcess.ServiceController>();
+            List<ServiceController> serviceInPath = new List<ServiceController>();
 
 
             try
@@ -858,8 +852,8 @@ namespace GARMEREL.Update
                             string file = Path.GetFileName(servicePath);
                             if ((dir + Path.DirectorySeparatorChar).StartsWith(fullPath, StringComparison.CurrentCultureIgnoreCase) && !string.Equals(file, UpdateProgramName, StringComparison.OrdinalIgnoreCase))
                             {
-                                System.ServiceProcess.ServiceController sc = new System.ServiceProcess.ServiceController(serviceName);
-                                if (sc.Status != System.ServiceProcess.ServiceControllerStatus.Stopped)
+                                ServiceController sc = new ServiceController(serviceName);
+                                if (sc.Status != ServiceControllerStatus.Stopped)
                                     serviceInPath.Add(sc);
                             }
                         }
@@ -867,14 +861,14 @@ namespace GARMEREL.Update
                     catch (Exception ex)
                     {
                         WriteTrace($"OCORREU UM ERRO NA VERIFICAÇÃO DO SERVIÇO: {serviceName}");
-                        WriteTrace($"{ex.GetType()?.ToString()}: {ex.Message}");
+                        WriteTrace($"{ex.GetType()}: {ex.Message}");
                     }
                 }
             }
             catch (Exception ex)
             {
                 WriteTrace("OCORREU UM ERRO NA VERIFICAÇÃO DOS SERVIÇOS ATIVOS.");
-                WriteTrace($"{ex.GetType()?.ToString()}: {ex.Message}");
+                WriteTrace($"{ex.GetType()}: {ex.Message}");
             }
             return serviceInPath.ToArray();
         }
@@ -889,7 +883,7 @@ namespace GARMEREL.Update
             if (IsCancelled)
                 return false;
 
-            UpdateProgress($"{GARMEREL.Update.Properties.Resources.StrWaitingApplications}");
+            UpdateProgress(Properties.Resources.StrWaitingApplications);
             try
             {
                 Process[] processRunning = GetRunningProcess(applicationPath);
@@ -924,7 +918,7 @@ namespace GARMEREL.Update
 
                                 if (!process.HasExited)
                                 {
-                                    UpdateProgress($"{GARMEREL.Update.Properties.Resources.StrStoppingApplication} '{process.ProcessName}'...");
+                                    UpdateProgress($"{Properties.Resources.StrStoppingApplication} '{process.ProcessName}'...");
                                     try
                                     {
                                         if (process.MainWindowHandle != IntPtr.Zero)
@@ -938,7 +932,7 @@ namespace GARMEREL.Update
                                     catch (Exception ex)
                                     {
                                         WriteTrace($"OCORREU UM ERRO PARANDO O PROCESSO: {process.ProcessName}");
-                                        WriteTrace($"{ex.GetType()?.ToString()}: {ex.Message}");
+                                        WriteTrace($"{ex.GetType()}: {ex.Message}");
                                     }
                                 }
                             }
@@ -954,7 +948,7 @@ namespace GARMEREL.Update
             catch (Exception ex)
             {
                 WriteTrace("OCORREU UM ERRO AO TENTAR PARAR OS APLICATIVOS!");
-                WriteTrace($"{ex.GetType()?.ToString()}: {ex.Message}");
+                WriteTrace($"{ex.GetType()}: {ex.Message}");
                 return false;
             }
             return true;
@@ -1016,9 +1010,9 @@ namespace GARMEREL.Update
                     return false;
 
                 if (IsInstall)
-                    UpdateProgress($"{GARMEREL.Update.Properties.Resources.StrInstallingFiles}");
+                    UpdateProgress(Properties.Resources.StrInstallingFiles);
                 else
-                    UpdateProgress($"{GARMEREL.Update.Properties.Resources.StrUpdatingFiles}");
+                    UpdateProgress(Properties.Resources.StrUpdatingFiles);
 
                 string downloadListPath = Path.Combine(downloadPath, UpdateListFileName);
                 if (File.Exists(downloadListPath))
@@ -1059,9 +1053,9 @@ namespace GARMEREL.Update
                                     else
                                     {
                                         if (IsInstall)
-                                            UpdateProgress($"{GARMEREL.Update.Properties.Resources.StrInstallingFile} {filePath}", fileIndex, fileCount);
+                                            UpdateProgress($"{Properties.Resources.StrInstallingFile} {filePath}", fileIndex, fileCount);
                                         else
-                                            UpdateProgress($"{GARMEREL.Update.Properties.Resources.StrUpdatingFile} {filePath}", fileIndex, fileCount);
+                                            UpdateProgress($"{Properties.Resources.StrUpdatingFile} {filePath}", fileIndex, fileCount);
 
                                         string destinationFile = Path.Combine(applicationPath, filePath);
                                         string destinationFileBackup = Path.Combine(backupPath, filePath);
@@ -1082,7 +1076,7 @@ namespace GARMEREL.Update
                                             catch (Exception ex)
                                             {
                                                 WriteTrace($"OCORREU UM ERRO AO CRIAR BACKUP DE: {destinationFile} || EM: {destinationFileBackup}");
-                                                WriteTrace($"{ex.GetType()?.ToString()}: {ex.Message}");
+                                                WriteTrace($"{ex.GetType()}: {ex.Message}");
                                                 throw new Exception($"OCORREU UM ERRO AO CRIAR BACKUP - {ex.Message}{Environment.NewLine}");
                                             }
                                         }
@@ -1090,16 +1084,16 @@ namespace GARMEREL.Update
                                         try
                                         {
                                             // Garante que a pasta exista para copiar o arquivo
-                                            string sourceFolder = Path.GetDirectoryName(destinationFile);
-                                            if (!Directory.Exists(destinationFile))
-                                                Directory.CreateDirectory(sourceFolder);
+                                            string destinationFolder = Path.GetDirectoryName(destinationFile);
+                                            if (!Directory.Exists(destinationFolder))
+                                                Directory.CreateDirectory(destinationFolder);
 
                                             File.Copy(sourceFile, destinationFile, true);
                                         }
                                         catch (Exception ex)
                                         {
                                             WriteTrace($"OCORREU UM ERRO COPIANDO O ARQUIVO DE: {sourceFile} || PARA: {destinationFile}");
-                                            WriteTrace($"{ex.GetType()?.ToString()}: {ex.Message}");
+                                            WriteTrace($"{ex.GetType()}: {ex.Message}");
                                             try
                                             {
                                                 if (File.Exists(destinationFileBackup))
@@ -1108,7 +1102,7 @@ namespace GARMEREL.Update
                                             catch (Exception ex2)
                                             {
                                                 WriteTrace($"OCORREU UM ERRO AO RESTAURAR O BACKUP DE: {destinationFileBackup} || PARA: {destinationFile}");
-                                                WriteTrace($"{ex2.GetType()?.ToString()}: {ex2.Message}");
+                                                WriteTrace($"{ex2.GetType()}: {ex2.Message}");
                                             }
 
                                             throw;
@@ -1120,7 +1114,7 @@ namespace GARMEREL.Update
                             catch (Exception ex)
                             {
                                 WriteTrace($"OCORREU UM ERRO ATUALIZANDO O ARQUIVO: {filePath}");
-                                WriteTrace($"{ex.GetType()?.ToString()}: {ex.Message}");
+                                WriteTrace($"{ex.GetType()}: {ex.Message}");
 
                                 if (IsCancelled)
                                     return;
@@ -1134,7 +1128,7 @@ namespace GARMEREL.Update
                                     break;
                                 }
 
-                                DialogResult answer = MessageBox.Show($"{string.Format(GARMEREL.Update.Properties.Resources.StrFileUpdateError, filePath, ex.Message)}", GARMEREL.Update.Properties.Resources.StrErrorDialogCaption, MessageBoxButtons.AbortRetryIgnore, MessageBoxIcon.Exclamation);
+                                DialogResult answer = MessageBox.Show(string.Format(Properties.Resources.StrFileUpdateError, filePath, ex.Message), Properties.Resources.StrErrorDialogCaption, MessageBoxButtons.AbortRetryIgnore, MessageBoxIcon.Exclamation);
                                 if (answer == DialogResult.Abort)
                                     throw ex;
 
@@ -1182,19 +1176,19 @@ namespace GARMEREL.Update
                 return;
 
             if (IsInstall)
-                UpdateProgress($"{GARMEREL.Update.Properties.Resources.StrTerminatingInstall}");
+                UpdateProgress(Properties.Resources.StrTerminatingInstall);
             else
-                UpdateProgress($"{GARMEREL.Update.Properties.Resources.StrTerminatingUpdate}");
+                UpdateProgress(Properties.Resources.StrTerminatingUpdate);
 
             try
             {
                 if (File.Exists(applicationId))
                 {
-                    if (!string.IsNullOrEmpty(GARMEREL.Update.InstallArgs.InstallArgsResolver.Default.GetAliasName()))
+                    if (!string.IsNullOrEmpty(InstallArgsResolver.Default.GetAliasName()))
                     {
                         if (applicationArgs == null) applicationArgs = new string[0];
                         Array.Resize(ref applicationArgs, applicationArgs.Length + 1);
-                        applicationArgs[applicationArgs.Length - 1] = $"ALIASFILTER={GARMEREL.Update.InstallArgs.InstallArgsResolver.Default.GetAliasName()}";
+                        applicationArgs[applicationArgs.Length - 1] = $"ALIASFILTER={InstallArgsResolver.Default.GetAliasName()}";
                     }
 
                     if (applicationArgs == null || applicationArgs.Length == 0)
@@ -1212,13 +1206,13 @@ namespace GARMEREL.Update
                                 sb.Append(str);
                             }
                         }
-                        Process.Start(applicationId, sb.ToString().Contains("canUpdateFastClientHash=true") ? sb.ToString() : $"{sb.ToString()} canUpdateFastClientHash=true");
+                        Process.Start(applicationId, sb.ToString().Contains("canUpdateFastClientHash=true") ? sb.ToString() : $"{sb} canUpdateFastClientHash=true");
                     }
                 }
                 else
                 {
-                    using (System.ServiceProcess.ServiceController controller = new System.ServiceProcess.ServiceController(applicationId))
-                        if (controller.Status == System.ServiceProcess.ServiceControllerStatus.Stopped)
+                    using (ServiceController controller = new ServiceController(applicationId))
+                        if (controller.Status == ServiceControllerStatus.Stopped)
                         {
                             if (applicationArgs != null && applicationArgs.Length > 0)
                                 controller.Start(applicationArgs);
@@ -1230,7 +1224,7 @@ namespace GARMEREL.Update
             catch (Exception ex)
             {
                 WriteTrace("OCORREU UM ERRO INICIANDO A APLICAÇÃO.");
-                WriteTrace($"{ex.GetType()?.ToString()}: {ex.Message}");
+                WriteTrace($"{ex.GetType()}: {ex.Message}");
             }
         }
         #endregion
@@ -1239,7 +1233,7 @@ namespace GARMEREL.Update
         internal static void CreateCustomURL(string applicationPath)
         {
             //Cria customurl para o programa
-            string custom = System.IO.Path.Combine(applicationPath, "RM.exe");
+            string custom = Path.Combine(applicationPath, "RM.exe");
             try
             {
                 //Adiciona os registros da aplicação
@@ -1249,7 +1243,7 @@ namespace GARMEREL.Update
                 if (CurKey == null)
                     CurKey = CurrentUserKey.CreateSubKey(@"SOFTWARE\Classes\RMExe");
 
-                CurKey.SetValue("", string.Format("URL:{0} Protocol", "RMExe"));
+                CurKey.SetValue("", "URL:RMExe Protocol");
                 CurKey.SetValue("URL Protocol", "");
 
                 CurKey = CurrentUserKey.OpenSubKey(@"SOFTWARE\Classes\RMExe\DefaultIcon", true);
@@ -1289,11 +1283,8 @@ namespace GARMEREL.Update
                 }
 
                 // Coloca emulation do IE para versão 11
-                int ieemuValue = 11000;
-                string appName = "RM.exe";
-                var ie = Registry.LocalMachine;
-                var ieKey = ie.OpenSubKey(@"SOFTWARE\Microsoft\Internet Explorer\MAIN\FeatureControl\FEATURE_BROWSER_EMULATION\", true);
-                ieKey.SetValue(appName, ieemuValue, RegistryValueKind.DWord);
+                var ieKey = Registry.LocalMachine.OpenSubKey(@"SOFTWARE\Microsoft\Internet Explorer\MAIN\FeatureControl\FEATURE_BROWSER_EMULATION\", true);
+                ieKey.SetValue("RM.exe", 11000, RegistryValueKind.DWord);
             }
             catch { }
         }
