@@ -40,7 +40,7 @@ namespace GARMEREL.Update
                 return false;
             }
 
-            UpdateEnv.UpdateProgress(GARMEREL.Update.Properties.Resources.StrDownloadingFile + " " + file.Path, fileIndex, fileCount);
+            UpdateEnv.UpdateProgress(Properties.Resources.StrDownloadingFile + " " + file.Path, fileIndex, fileCount);
 
             try
             {

@@ -18,7 +18,7 @@ namespace GARMEREL.Update
                 return false;
             }
 
-            UpdateEnv.UpdateProgress(GARMEREL.Update.Properties.Resources.StrDownloadingFiles);
+            UpdateEnv.UpdateProgress(Properties.Resources.StrDownloadingFiles);
 
             var (files, downloadCachePath) = PrepareFilesForDownload();
 
@@ -56,8 +56,8 @@ namespace GARMEREL.Update
                 while (errorFiles.Count > 0)
                 {
                     // Ask to retry any file that has errors during download (without the window there is no one to ask)
-                    if (!UpdateEnv.IsInteractive() || MessageBox.Show(string.Format(GARMEREL.Update.Properties.Resources.StrDownloadError, errorFiles.Count),
-                        GARMEREL.Update.Properties.Resources.StrErrorDialogCaption, MessageBoxButtons.RetryCancel, MessageBoxIcon.Warning) == DialogResult.Cancel)
+                    if (!UpdateEnv.IsInteractive() || MessageBox.Show(string.Format(Properties.Resources.StrDownloadError, errorFiles.Count),
+                        Properties.Resources.StrErrorDialogCaption, MessageBoxButtons.RetryCancel, MessageBoxIcon.Warning) == DialogResult.Cancel)
                     {
                         return false;
                     }
@@ -79,7 +79,7 @@ namespace GARMEREL.Update
             }
             catch (Exception e)
             {
-                UpdateEnv.UpdateProgress(GARMEREL.Update.Properties.Resources.StrErrorDownloadFiles + Environment.NewLine + GARMEREL.Update.Properties.Resources.StrCaptionError + " " + e.Message, -1, -1);
+                UpdateEnv.UpdateProgress(Properties.Resources.StrErrorDownloadFiles + Environment.NewLine + Properties.Resources.StrCaptionError + " " + e.Message, -1, -1);
 
                 UpdateLogger.WriteTrace("OCORREU UM ERRO FAZENDO O DOWNLOAD DOS ARQUIVOS DO SERVIDOR.");
                 UpdateLogger.WriteTrace($"ERRO: {e.Message}");
@@ -127,7 +127,6 @@ namespace GARMEREL.Update
             {
                 var blobFiles = BlobHelper.Instance.ListBlobs(Properties.Resources.InstallStorageConfigContainer);
                 var blobFilesCount = blobFiles.Count;
-                var blobFilesIndex = 0;
 
                 for (int i = 0; i < blobFilesCount; i++)
                 {
@@ -138,7 +137,7 @@ namespace GARMEREL.Update
                         Path = filePath,
                     };
 
-                    var isOk = DownloadFile(downloadCachePath, file, blobFilesIndex++, blobFilesCount);
+                    var isOk = DownloadFile(downloadCachePath, file, i, blobFilesCount);
 
                     if (isOk == true)
                     {
@@ -193,7 +192,7 @@ namespace GARMEREL.Update
                 return true;
             }
 
-            UpdateEnv.UpdateProgress(GARMEREL.Update.Properties.Resources.StrDownloadingFile + " " + file.Path, fileIndex, fileCount);
+            UpdateEnv.UpdateProgress(Properties.Resources.StrDownloadingFile + " " + file.Path, fileIndex, fileCount);
 
             // Retry the download up to 3 times.
             var retryCount = 3;
@@ -206,12 +205,10 @@ namespace GARMEREL.Update
                     return false;
                 }
 
-                // Downloads the file
-                byte[] fileData = null;
-
                 try
                 {
-                    fileData = DownloadFileData(file.Path);
+                    // Downloads the file
+                    var fileData = DownloadFileData(file.Path);
 
                     if (fileData != null && fileData.Length > 0)
                     {
@@ -294,9 +291,9 @@ namespace GARMEREL.Update
                 return; // Don't create the file list if there are no filenames in it
             }
 
-            using (var fileStream = new FileStream(System.IO.Path.Combine(UpdateEnv.DownloadPath, UpdateEnv.UpdateListFileName), System.IO.FileMode.Create, System.IO.FileAccess.Write))
+            using (var fileStream = new FileStream(Path.Combine(UpdateEnv.DownloadPath, UpdateEnv.UpdateListFileName), FileMode.Create, FileAccess.Write))
             {
-                using (var sw = new System.IO.StreamWriter(fileStream))
+                using (var sw = new StreamWriter(fileStream))
                 {
                     sw.Write(fileList.ToString());
                     sw.Flush();
@@ -313,7 +310,7 @@ namespace GARMEREL.Update
             var files = getFileList();
             var downloadCachePath = getDownloadCachePath();
 
-            return (files, downloadCachePath);            
+            return (files, downloadCachePath);
         }
     }
 }

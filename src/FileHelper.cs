@@ -27,7 +27,7 @@ namespace GARMEREL.Update
                 try
                 {
                     // Folder doesn't exists. Tries to create it.
-                    System.IO.Directory.CreateDirectory(path);
+                    Directory.CreateDirectory(path);
                     result = true;
                 }
                 catch
@@ -40,7 +40,7 @@ namespace GARMEREL.Update
                 try
                 {
                     // Folder exists. Tries to create a file...
-                    using (var fileStream = new FileStream(System.IO.Path.Combine(path, System.IO.Path.GetRandomFileName()), System.IO.FileMode.Create, System.IO.FileAccess.Write, FileShare.None, 4096, FileOptions.DeleteOnClose))
+                    using (var fileStream = new FileStream(Path.Combine(path, Path.GetRandomFileName()), FileMode.Create, FileAccess.Write, FileShare.None, 4096, FileOptions.DeleteOnClose))
                     {
                         fileStream.Close();
                     }
@@ -63,12 +63,12 @@ namespace GARMEREL.Update
                 {
                     using (var bs = new BufferedStream(fs, 2048))
                     {
-                        // Compare the size first to be faster    
+                        // Compare the size first to be faster
                         var sizeOfSourceFile = fs.Length;
 
                         if (fileSize == sizeOfSourceFile)
                         {
-                            // Compare the hash of the file    
+                            // Compare the hash of the file
                             var encoded = Convert.ToBase64String(md5.ComputeHash(bs));
                             if (string.Compare(fileHash, encoded) == 0)
                             {

@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Diagnostics;
+using System.IO;
 using System.Linq;
 using System.Management;
 using System.Threading;
@@ -57,7 +58,7 @@ namespace GARMEREL.Update
 
                         if (!process.HasExited)
                         {
-                            UpdateEnv.UpdateProgress(GARMEREL.Update.Properties.Resources.StrStoppingApplication + " '" + process.ProcessName + "'...");
+                            UpdateEnv.UpdateProgress(Properties.Resources.StrStoppingApplication + " '" + process.ProcessName + "'...");
 
                             try
                             {
@@ -88,7 +89,7 @@ namespace GARMEREL.Update
                     }
 
                     UpdateLogger.WriteTrace($"Aguardando PROCESSWAITTIME: {UpdateEnv.ProcessWaitTime}");
-                    Thread.Sleep(UpdateEnv.ProcessWaitTime);  
+                    Thread.Sleep(UpdateEnv.ProcessWaitTime);
 
                     retryCount--;
                 }
@@ -126,14 +127,14 @@ namespace GARMEREL.Update
             }
 
             // Starts the application process.
-            Process.Start(applicationId, string.Join(" ", argsList.ToArray()));
+            Process.Start(applicationId, string.Join(" ", argsList));
         }
 
         private static Process[] GetRunningProcess(string applicationPath)
         {
             UpdateLogger.WriteTrace("BUSCANDO PROCESSOS DA PASTA: " + applicationPath);
 
-            string appPath = applicationPath.EndsWith(System.IO.Path.DirectorySeparatorChar.ToString()) ? applicationPath : applicationPath + System.IO.Path.DirectorySeparatorChar;
+            string appPath = applicationPath.EndsWith(Path.DirectorySeparatorChar.ToString()) ? applicationPath : applicationPath + Path.DirectorySeparatorChar;
             List<Process> result = new List<Process>();
 
             ManagementObjectSearcher searcher = new ManagementObjectSearcher("SELECT Name, ProcessId, ExecutablePath, ExecutionState FROM Win32_Process WHERE ExecutionState != 7 AND ExecutablePath IS NOT NULL");
@@ -146,17 +147,17 @@ namespace GARMEREL.Update
                     string processName = Convert.ToString(obj["Name"]);
 
                     // Is it the same directory of passed path?
-                    if ((System.IO.Path.GetDirectoryName(processPath) + System.IO.Path.DirectorySeparatorChar).StartsWith(appPath, StringComparison.InvariantCultureIgnoreCase) &&
+                    if ((Path.GetDirectoryName(processPath) + Path.DirectorySeparatorChar).StartsWith(appPath, StringComparison.InvariantCultureIgnoreCase) &&
                         string.Compare(processName, UpdateEnv.UpdateProgramName, true) != 0) // Ignore us (RM.Update.exe)
                     {
                         var processId = Convert.ToInt32(obj["ProcessId"]);
-                        result.Add(System.Diagnostics.Process.GetProcessById(processId));
+                        result.Add(Process.GetProcessById(processId));
                     }
                 }
                 catch { }
             }
 
-            UpdateLogger.WriteTrace($"ENCONTRADOS {result.Count()} PROCESSOS NA PASTA.");
+            UpdateLogger.WriteTrace($"ENCONTRADOS {result.Count} PROCESSOS NA PASTA.");
 
             return result.ToArray();
         }
