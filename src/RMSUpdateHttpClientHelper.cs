@@ -14,8 +14,8 @@ namespace GARMEREL.Update
 
         private static HttpClient CreateHttpClient()
         {
-            var httpMessageHandle = new HttpClientHandler();
-            return new HttpClient(httpMessageHandle);
+            var handler = new HttpClientHandler();
+            return new HttpClient(handler);
         }
 
         public static void Download(string url, string fileName)
@@ -45,12 +45,11 @@ namespace GARMEREL.Update
         {
             return DownloadStringAsync(url).ConfigureAwait(false).GetAwaiter().GetResult();
         }
-        
+
         public static byte[] DownloadFile(string url)
         {
             //below really isn't async... just sync in disguise
-            var result = _httpClient.Value.GetByteArrayAsync(url).ConfigureAwait(false).GetAwaiter().GetResult();
-            return result;
+            return _httpClient.Value.GetByteArrayAsync(url).ConfigureAwait(false).GetAwaiter().GetResult();
         }
 
         public static async Task<string> DownloadStringAsync(string url)
@@ -62,8 +61,7 @@ namespace GARMEREL.Update
                 throw new Exception(response.ReasonPhrase);
             }
 
-            var result = await response.Content.ReadAsStringAsync().ConfigureAwait(false);
-            return result;
+            return await response.Content.ReadAsStringAsync().ConfigureAwait(false);
         }
     }
 }

@@ -93,8 +93,7 @@ namespace GARMEREL.Update
                             try
                             {
                                 // The params are separated by '|' and encoded in Base64.
-                                var arr = System.Text.Encoding.UTF8.GetString(Convert.FromBase64String(arg)).Split('|');
-                                ApplicationArgs = arr;
+                                ApplicationArgs = Encoding.UTF8.GetString(Convert.FromBase64String(arg)).Split('|');
                             }
                             catch (Exception e)
                             {

@@ -15,14 +15,14 @@ namespace GARMEREL.Update
     {
         public static byte[] DownloadFileData(string filePath)
         {
-            string sFileName = string.Format("{0}/wsUpdate/Download/{1}",
-                                             UpdateEnv.GetHost(), 
+            string url = string.Format("{0}/wsUpdate/Download/{1}",
+                                             UpdateEnv.GetHost(),
                                              filePath);
             using (WebClient client = new WebClient())
             {
                 client.Proxy = WebRequest.GetSystemWebProxy();
                 client.Proxy.Credentials = CredentialCache.DefaultNetworkCredentials;
-                return Decompress(client.DownloadData(sFileName));
+                return Decompress(client.DownloadData(url));
             }
         }
 
@@ -69,8 +69,8 @@ namespace GARMEREL.Update
                 catch(Exception ex)
                 {
                     string sMsg = ex.Message;
-                    if ((ex is WebException) && (((WebException)ex).Response != null) && (((WebException)ex).Response.Headers["Error"] != null))
-                        sMsg = ((WebException)ex).Response.Headers["Error"];
+                    if (ex is WebException webEx && webEx.Response != null && webEx.Response.Headers["Error"] != null)
+                        sMsg = webEx.Response.Headers["Error"];
 
                     UpdateLogger.WriteTrace("OCORREU UM ERRO CARREGANDO A LISTA DE ARQUIVOS PARA DOWNLOAD.\r\n" + 
                                             "ERRO: " + sMsg + "\r\n" +
@@ -121,8 +121,8 @@ namespace GARMEREL.Update
                 catch(Exception ex)
                 {
                     string sMsg = ex.Message;
-                    if ((ex is WebException) && (((WebException)ex).Response != null) && (((WebException)ex).Response.Headers["Error"] != null))
-                        sMsg = ((WebException)ex).Response.Headers["Error"];
+                    if (ex is WebException webEx && webEx.Response != null && webEx.Response.Headers["Error"] != null)
+                        sMsg = webEx.Response.Headers["Error"];
 
                     UpdateEnv.UpdateProgress(Properties.Resources.StrErrorDownloadingFileList + Environment.NewLine +
                                              Properties.Resources.StrCaptionError + " " + sMsg, 

@@ -106,11 +106,11 @@ namespace GARMEREL.Update.InstallArgs
 
                 foreach (var item in hosts)
                 {
-                    if (Uri.TryCreate(item, UriKind.Absolute, out var result))
+                    if (Uri.TryCreate(item, UriKind.Absolute, out var uri))
                     {
                         try
                         {
-                            alias = client.GetAliasName(result);
+                            alias = client.GetAliasName(uri);
                             host = item;
                             return true;
                         }
