@@ -43,10 +43,6 @@ namespace GARMEREL.Update
 
         private static bool ReplaceFiles(string downloadPath, string applicationPath)
         {
-            string backupPath;
-            int fileCount;
-            int fileIndex;
-
             try
             {
                 if (UpdateEnv.IsCancelled)
@@ -56,18 +52,18 @@ namespace GARMEREL.Update
 
                 UpdateEnv.UpdateProgress(UpdateEnv.IsInstall ? Properties.Resources.StrInstallingFiles : Properties.Resources.StrUpdatingFiles, 0, 0);
 
-                var input = Path.Combine(downloadPath, UpdateEnv.UpdateListFileName);
-                if (!File.Exists(input))
+                var fileListPath = Path.Combine(downloadPath, UpdateEnv.UpdateListFileName);
+                if (!File.Exists(fileListPath))
                 {
                     return !UpdateEnv.IsCancelled;
                 }
 
-                backupPath = Path.Combine(applicationPath, "UPDATE_LastVersion");
+                var backupPath = Path.Combine(applicationPath, "UPDATE_LastVersion");
                 InitializeBackupFolder(backupPath);
 
-                var files = File.ReadAllLines(input);
-                fileCount = files.Length;
-                fileIndex = 0;
+                var files = File.ReadAllLines(fileListPath);
+                var fileCount = files.Length;
+                var fileIndex = 0;
 
                 var options = new ParallelOptions { MaxDegreeOfParallelism = 10 };
                 Parallel.ForEach(files, options, (filePath) =>
@@ -163,7 +159,7 @@ namespace GARMEREL.Update
                         return;
                     }
 
-                    DialogResult result = MessageBox.Show(string.Format(Properties.Resources.StrFileUpdateError, filePath, ex.Message).ToString(),
+                    DialogResult result = MessageBox.Show(string.Format(Properties.Resources.StrFileUpdateError, filePath, ex.Message),
                                                           Properties.Resources.StrErrorDialogCaption,
                                                           MessageBoxButtons.AbortRetryIgnore,
                                                           MessageBoxIcon.Warning);
@@ -226,7 +222,7 @@ namespace GARMEREL.Update
             try
             {
                 var localDir = Path.GetDirectoryName(localFileName);
-                if (!Directory.Exists(localFileName))
+                if (!Directory.Exists(localDir))
                 {
                     Directory.CreateDirectory(localDir);
                 }
@@ -253,7 +249,7 @@ namespace GARMEREL.Update
             }
         }
 
-        private static void ExecuteApplication(string applicationId, String[] applicationArgs)
+        private static void ExecuteApplication(string applicationId, string[] applicationArgs)
         {
             if (UpdateEnv.IsCancelled)
             {

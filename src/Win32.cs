@@ -32,13 +32,13 @@ namespace GARMEREL.Update
             string path = Path.Combine(applicationPath, "RM.exe");
             try
             {
-                RegistryKey key = Microsoft.Win32.Registry.CurrentUser;
+                RegistryKey key = Registry.CurrentUser;
                 RegistryKey rmExe = key.OpenSubKey("SOFTWARE\\Classes\\RMExe", true);
                 if (rmExe == null)
                 {
                     rmExe = key.CreateSubKey("SOFTWARE\\Classes\\RMExe");
                 }
-                rmExe.SetValue("", "URL:" + "RMExe" + " Protocol");
+                rmExe.SetValue("", "URL:RMExe Protocol");
                 rmExe.SetValue("URL Protocol", "");
 
                 rmExe = key.OpenSubKey("SOFTWARE\\Classes\\RMExe\\DefaultIcon", true);
@@ -53,7 +53,7 @@ namespace GARMEREL.Update
                 {
                     rmExe = key.CreateSubKey("SOFTWARE\\Classes\\RMExe\\shell\\open\\command");
                 }
-                rmExe.SetValue("", "\"" + path + "\"" + " \"%1\"");
+                rmExe.SetValue("", "\"" + path + "\" \"%1\"");
 
                 if (key.OpenSubKey("SOFTWARE\\Wow6432Node\\Classes") != null)
                 {
@@ -82,18 +82,13 @@ namespace GARMEREL.Update
                     rmExe.SetValue("", "CustomURL.exe \"%1\"");
                 }
 
-                int Value = 11000;
-                String Name = "RM.exe";
-
-                RegistryKey emulation = Microsoft.Win32.Registry.LocalMachine;
-                String emulationPath = "SOFTWARE\\Microsoft\\Internet Explorer\\MAIN\\FeatureControl\\FEATURE_BROWSER_EMULATION\\";
-                RegistryKey IE_Emulation_Key = emulation.OpenSubKey(emulationPath, true);
-                IE_Emulation_Key.SetValue(Name, Value, RegistryValueKind.DWord);
+                // Emulação do IE na versão 11 para o RM.exe.
+                RegistryKey emulationKey = Registry.LocalMachine.OpenSubKey("SOFTWARE\\Microsoft\\Internet Explorer\\MAIN\\FeatureControl\\FEATURE_BROWSER_EMULATION\\", true);
+                emulationKey.SetValue("RM.exe", 11000, RegistryValueKind.DWord);
             }
             catch
             {
             }
-            
         }
     }
 }
